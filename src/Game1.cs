@@ -807,7 +807,7 @@ public class Game1 : Game
         _player.BeginSmoothMove(
             _player.CreateOffscreenTopCentreTarget(_gameContext.VirtualWidth, HUD_CENTER_GAP),
             VICTORY_FLY_AWAY_SECONDS,
-            shouldEngageHyperWarpOnComplete: true);
+            useSineEase: true);
     }
 
     /// <summary>
@@ -825,7 +825,7 @@ public class Game1 : Game
         ClearPowerUps();
         _starfield.ResetWarp();
         _starfield.SetCruiseSpeedScale(1f);
-        _player.BeginSmoothMove(_playerStartPosition, 0.01f, shouldEngageHyperWarpOnComplete: false);
+        _player.BeginSmoothMove(_playerStartPosition, 0.01f, useSineEase: false);
         _player.UpdateSmoothMove(1f);
         StartNextStage();
     }
@@ -878,8 +878,8 @@ public class Game1 : Game
 
     protected override void Update(GameTime gameTime)
     {
-        // The result is discarded. The call runs before any key query in this frame.
-        _ = _gameContext.GetInputState();
+        // The call runs before any key query in this frame.
+        _gameContext.GetInputState();
         GamePadState gamePad = GamePad.GetState(PlayerIndex.One);
         GamePadButtons gamePadButtons = gamePad.Buttons;
 
@@ -1195,14 +1195,14 @@ public class Game1 : Game
             for (int i = _bossShieldAliens.Count - 1; i >= 0; i--)
             {
                 Alien shieldAlien = _bossShieldAliens[i];
-                if (shieldAlien.Hit(allowPixelBurst: true))
+                if (shieldAlien.Hit(forceDestroy: true))
                     AddScore(shieldAlien.ScorePoints);
             }
 
             for (int i = _bossOuterAliens.Count - 1; i >= 0; i--)
             {
                 Alien outerAlien = _bossOuterAliens[i];
-                if (outerAlien.Hit(allowPixelBurst: true))
+                if (outerAlien.Hit(forceDestroy: true))
                     AddScore(outerAlien.ScorePoints);
             }
 
@@ -1210,7 +1210,7 @@ public class Game1 : Game
             {
                 foreach (Alien topRowAlien in _bossTopRow.Aliens)
                 {
-                    if (topRowAlien.Hit(allowPixelBurst: true))
+                    if (topRowAlien.Hit(forceDestroy: true))
                         AddScore(topRowAlien.ScorePoints);
                 }
             }
@@ -1515,7 +1515,7 @@ public class Game1 : Game
         _starfield.EngageWarp();
         if (_mothership != null)
             _mothership.VelocityY = MOTHERSHIP_EXIT_SPEED;
-        _player.BeginSmoothMove(_playerStartPosition, PLAYER_LAUNCH_RETURN_SECONDS, shouldEngageHyperWarpOnComplete: true);
+        _player.BeginSmoothMove(_playerStartPosition, PLAYER_LAUNCH_RETURN_SECONDS, useSineEase: true);
         _stageCompletePhase = StageCompletePhase.Launch;
     }
 
@@ -2196,13 +2196,13 @@ public class Game1 : Game
         foreach (Alien shieldAlien in _bossShieldAliens)
         {
             if (shieldAlien.IsAlive)
-                shieldAlien.Hit(allowPixelBurst: true);
+                shieldAlien.Hit(forceDestroy: true);
         }
 
         foreach (Alien outerAlien in _bossOuterAliens)
         {
             if (outerAlien.IsAlive)
-                outerAlien.Hit(allowPixelBurst: true);
+                outerAlien.Hit(forceDestroy: true);
         }
     }
 
@@ -2241,7 +2241,7 @@ public class Game1 : Game
             Alien a = aliens[i];
 
             if (bossExplodedOut && a.IsAlive)
-                a.Hit(allowPixelBurst: true);
+                a.Hit(forceDestroy: true);
 
             // Knocked and turncoat escorts move on their own rather than orbiting.
             if (a.IsShieldKnocked || a.IsTurncoat)
@@ -2253,7 +2253,7 @@ public class Game1 : Game
                 if (knockBounds.Bottom < -80 || knockBounds.Top > screenH + 80 ||
                     knockBounds.Right < -80 || knockBounds.Left > screenW + 80)
                 {
-                    a.Hit(allowPixelBurst: true);
+                    a.Hit(forceDestroy: true);
                 }
                 else
                 {
@@ -2289,9 +2289,9 @@ public class Game1 : Game
             if (!knockerBounds.Intersects(mate.Bounds))
                 continue;
 
-            if (knocker.Hit(allowPixelBurst: true))
+            if (knocker.Hit(forceDestroy: true))
                 AddScore(knocker.ScorePoints);
-            if (mate.Hit(allowPixelBurst: true))
+            if (mate.Hit(forceDestroy: true))
                 AddScore(mate.ScorePoints);
             return;
         }
@@ -2303,9 +2303,9 @@ public class Game1 : Game
                 if (!mate.IsAlive || !knockerBounds.Intersects(mate.Bounds))
                     continue;
 
-                if (knocker.Hit(allowPixelBurst: true))
+                if (knocker.Hit(forceDestroy: true))
                     AddScore(knocker.ScorePoints);
-                if (mate.Hit(allowPixelBurst: true))
+                if (mate.Hit(forceDestroy: true))
                     AddScore(mate.ScorePoints);
                 return;
             }
@@ -2318,9 +2318,9 @@ public class Game1 : Game
             if (!knockerBounds.Intersects(mate.Bounds))
                 continue;
 
-            if (knocker.Hit(allowPixelBurst: true))
+            if (knocker.Hit(forceDestroy: true))
                 AddScore(knocker.ScorePoints);
-            if (mate.Hit(allowPixelBurst: true))
+            if (mate.Hit(forceDestroy: true))
                 AddScore(mate.ScorePoints);
             return;
         }
@@ -2332,9 +2332,9 @@ public class Game1 : Game
             if (!knockerBounds.Intersects(mate.Bounds))
                 continue;
 
-            if (knocker.Hit(allowPixelBurst: true))
+            if (knocker.Hit(forceDestroy: true))
                 AddScore(knocker.ScorePoints);
-            if (mate.Hit(allowPixelBurst: true))
+            if (mate.Hit(forceDestroy: true))
                 AddScore(mate.ScorePoints);
             return;
         }
@@ -2843,7 +2843,7 @@ public class Game1 : Game
         {
             if (proj.IsAlive && !proj.IsExploding && beam.Bounds.Intersects(proj.Bounds))
             {
-                proj.BeginDestroy(explosionTexture.Width, explosionTexture.Height, spawnOrbPixelBurst: true);
+                proj.BeginDestroy(explosionTexture.Width, explosionTexture.Height, dropPixels: true);
                 beam.Destroy();
                 AddScore(POINTS_BOSS_PROJECTILE);
                 return true;
@@ -2868,7 +2868,7 @@ public class Game1 : Game
                     return true;
                 }
 
-                bool hit = outerAlien.Hit(allowPixelBurst: false);
+                bool hit = outerAlien.Hit(forceDestroy: false);
                 beam.Destroy();
                 if (hit)
                     AddScore(outerAlien.ScorePoints);
@@ -2889,7 +2889,7 @@ public class Game1 : Game
                     return true;
                 }
 
-                bool hit = topRowAlien.Hit(allowPixelBurst: false);
+                bool hit = topRowAlien.Hit(forceDestroy: false);
                 beam.Destroy();
                 if (hit)
                     AddScore(topRowAlien.ScorePoints);
@@ -2913,7 +2913,7 @@ public class Game1 : Game
                     return true;
                 }
 
-                bool hit = shieldAlien.Hit(allowPixelBurst: false);
+                bool hit = shieldAlien.Hit(forceDestroy: false);
                 beam.Destroy();
                 if (hit)
                     AddScore(shieldAlien.ScorePoints);
@@ -2970,7 +2970,7 @@ public class Game1 : Game
             return true;
         }
 
-        if (alien.Hit(allowPixelBurst: true))
+        if (alien.Hit(forceDestroy: true))
             AddScore(alien.ScorePoints);
         return true;
     }
@@ -3100,11 +3100,11 @@ public class Game1 : Game
             {
                 if (invulnerable || _player.TryAbsorbHit())
                 {
-                    bossProjectile.BeginDestroy(explosionTexture.Width, explosionTexture.Height, spawnOrbPixelBurst: false);
+                    bossProjectile.BeginDestroy(explosionTexture.Width, explosionTexture.Height, dropPixels: false);
                     return false;
                 }
 
-                bossProjectile.BeginDestroy(explosionTexture.Width, explosionTexture.Height, spawnOrbPixelBurst: false);
+                bossProjectile.BeginDestroy(explosionTexture.Width, explosionTexture.Height, dropPixels: false);
                 return true;
             }
 
@@ -3112,7 +3112,7 @@ public class Game1 : Game
             {
                 if (!_duplicateShip.TryAbsorbHit())
                     EndPowerUp(PowerUpKind.Duplicate);
-                bossProjectile.BeginDestroy(explosionTexture.Width, explosionTexture.Height, spawnOrbPixelBurst: false);
+                bossProjectile.BeginDestroy(explosionTexture.Width, explosionTexture.Height, dropPixels: false);
                 return false;
             }
         }
@@ -3147,7 +3147,7 @@ public class Game1 : Game
             {
                 if (_player.HasReflectiveShield)
                     _alienFormation.TryBounceCollidingAlien(playerBounds, playerCentre);
-                else if (_alienFormation.TryHitPlayer(playerBounds, out int shieldHitScore, destroyCollidingAlien: true))
+                else if (_alienFormation.TryHitPlayer(playerBounds, out int shieldHitScore, destroyAlien: true))
                     AddScore(shieldHitScore);
                 return false;
             }
@@ -3160,7 +3160,7 @@ public class Game1 : Game
             {
                 if (_duplicateShip.HasReflectiveShield)
                     _alienFormation.TryBounceCollidingAlien(_duplicateShip.Bounds, _duplicateShip.Centre);
-                else if (_alienFormation.TryHitPlayer(_duplicateShip.Bounds, out int dupHitScore, destroyCollidingAlien: true))
+                else if (_alienFormation.TryHitPlayer(_duplicateShip.Bounds, out int dupHitScore, destroyAlien: true))
                     AddScore(dupHitScore);
             }
             else
@@ -3207,7 +3207,7 @@ public class Game1 : Game
             {
                 if (_player.HasReflectiveShield)
                     alien.BounceFromShield(playerCentre);
-                else if (alien.Hit(allowPixelBurst: true))
+                else if (alien.Hit(forceDestroy: true))
                     AddScore(alien.ScorePoints);
                 return true;
             }
@@ -3228,7 +3228,7 @@ public class Game1 : Game
             {
                 if (_duplicateShip.HasReflectiveShield)
                     alien.BounceFromShield(_duplicateShip.Centre);
-                else if (alien.Hit(allowPixelBurst: true))
+                else if (alien.Hit(forceDestroy: true))
                     AddScore(alien.ScorePoints);
             }
             else
@@ -4042,14 +4042,14 @@ public class Game1 : Game
     {
         return kind switch
         {
-            2 => useFrameB ? ResourceKey.AlienSpriteFrameBSmall : ResourceKey.AlienSpriteFrameASmall,
-            3 => useFrameB ? ResourceKey.AlienSpriteFrameBLarge : ResourceKey.AlienSpriteFrameALarge,
-            4 => useFrameB ? ResourceKey.AlienSpriteFrameBHuge : ResourceKey.AlienSpriteFrameAHuge,
-            5 => useFrameB ? ResourceKey.AlienSplitHalfFrameB : ResourceKey.AlienSplitHalfFrameA,
-            6 => useFrameB ? ResourceKey.AlienBossShieldFrameB : ResourceKey.AlienBossShieldFrameA,
-            7 => useFrameB ? ResourceKey.AlienBossTopRowFrameB : ResourceKey.AlienBossTopRowFrameA,
-            8 => useFrameB ? ResourceKey.AlienBossOuterFrameB : ResourceKey.AlienBossOuterFrameA,
-            _ => useFrameB ? ResourceKey.AlienSpriteFrameBNormal : ResourceKey.AlienSpriteFrameANormal
+            2 => useFrameB ? ResourceKey.Alien02B : ResourceKey.Alien02A,
+            3 => useFrameB ? ResourceKey.Alien03B : ResourceKey.Alien03A,
+            4 => useFrameB ? ResourceKey.Alien04B : ResourceKey.Alien04A,
+            5 => useFrameB ? ResourceKey.Alien05B : ResourceKey.Alien05A,
+            6 => useFrameB ? ResourceKey.Alien06B : ResourceKey.Alien06A,
+            7 => useFrameB ? ResourceKey.Alien07B : ResourceKey.Alien07A,
+            8 => useFrameB ? ResourceKey.Alien08B : ResourceKey.Alien08A,
+            _ => useFrameB ? ResourceKey.Alien01B : ResourceKey.Alien01A
         };
     }
 

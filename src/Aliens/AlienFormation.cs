@@ -330,7 +330,7 @@ public sealed class AlienFormation
         {
             if (minion.IsAlive)
             {
-                minion.Hit(destroy: true);
+                minion.Hit(forceDestroy: true);
             }
         }
 
@@ -348,7 +348,7 @@ public sealed class AlienFormation
             // not destroyed. scorePoints is set only when this call destroyed it.
             if (alien.IsAlive && !alien.IsShieldKnocked && !alien.IsTurncoat && bounds.Intersects(alien.Bounds))
             {
-                if (destroyAlien && alien.Hit(destroy: true))
+                if (destroyAlien && alien.Hit(forceDestroy: true))
                 {
                     scorePoints = alien.ScorePoints;
                 }
@@ -410,7 +410,7 @@ public sealed class AlienFormation
             // and its points still go to the player.
             if (bounds.Right < 0 || bounds.Left > _virtualWidth || bounds.Bottom < 0 || bounds.Top > _virtualHeight)
             {
-                if (alien.Hit(destroy: true))
+                if (alien.Hit(forceDestroy: true))
                 {
                     scoreAwarded += alien.ScorePoints;
                 }
@@ -427,13 +427,13 @@ public sealed class AlienFormation
                     continue;
                 }
 
-                if (alien.Hit(destroy: true))
+                if (alien.Hit(forceDestroy: true))
                 {
                     scoreAwarded += alien.ScorePoints;
                 }
 
                 // If the other alien's Hit returns false, no points are added for it.
-                if (!other.Hit(destroy: true))
+                if (!other.Hit(forceDestroy: true))
                 {
                     break;
                 }
@@ -1875,12 +1875,12 @@ public sealed class AlienFormation
     {
         foreach (Alien alien in _aliens)
         {
-            alien.Draw(spriteBatch, resources, useFrameB: alien.IsAnimated && _useFrameB);
+            alien.Draw(spriteBatch, resources, useAlternateFrame: alien.IsAnimated && _useFrameB);
         }
 
         foreach (Alien minion in _minions)
         {
-            minion.Draw(spriteBatch, resources, useFrameB: minion.IsAnimated && _useFrameB);
+            minion.Draw(spriteBatch, resources, useAlternateFrame: minion.IsAnimated && _useFrameB);
         }
     }
 
@@ -1919,7 +1919,7 @@ public sealed class AlienFormation
                 }
                 else
                 {
-                    destroyed = alien.Hit(destroy: true);
+                    destroyed = alien.Hit(forceDestroy: true);
                     if (destroyed)
                     {
                         scorePoints = alien.ScorePoints;
@@ -1929,9 +1929,9 @@ public sealed class AlienFormation
                 return true;
             }
 
-            // destroy: false lets multi-hit aliens survive. destroyed is true only when this hit
+            // forceDestroy: false lets multi-hit aliens survive. destroyed is true only when this hit
             // finished the alien.
-            destroyed = alien.Hit(destroy: false);
+            destroyed = alien.Hit(forceDestroy: false);
             if (destroyed)
             {
                 scorePoints = alien.ScorePoints;
@@ -2021,7 +2021,7 @@ public sealed class AlienFormation
         foreach (Alien alien in EnumerateCombatTargets())
         {
             // Minions are included, and only aliens that this call actually destroys add score.
-            if (alien.IsAlive && alien.Hit(destroy: true))
+            if (alien.IsAlive && alien.Hit(forceDestroy: true))
             {
                 score += alien.ScorePoints;
             }

@@ -1,4 +1,3 @@
-using Blitterzone.Graphics;
 using Blitterzone.Resources;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
