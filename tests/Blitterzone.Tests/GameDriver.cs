@@ -20,6 +20,9 @@ public sealed class GameDriver : Game1
     public static GameDriver Start()
     {
         Hold();
+        // Disposing the previous test's game shut OpenAL down; this brings it back.
+        typeof(Game).Assembly.GetType("Microsoft.Xna.Framework.Audio.OpenALSoundController")
+            .GetMethod("EnsureInitialized", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Invoke(null, null);
         var game = new GameDriver();
         game.RunOneFrame();
         return game;
@@ -70,7 +73,30 @@ public sealed class GameDriver : Game1
         return pixels;
     }
 
+    /// <summary>
+    /// Fires on the title screen and plays through the mission brief to the first stage. The brief
+    /// waits for the intro music, which plays in real time, so those frames sleep a little.
+    /// </summary>
+    public static GameDriver BeginPlay()
+    {
+        var game = Start();
+        game.Press(Keys.Space);
+        for (int i = 0; i < 3000 && game.State == "MissionBrief"; i++)
+        {
+            game.Step();
+            Thread.Sleep(1);
+        }
+        game.Reach("Playing", 10);
+        return game;
+    }
+
+    public void Reach(string state, double maxSeconds) => StepUntil(() => State == state, maxSeconds, state);
+
     public string State => Get<object>("_gameState").ToString();
+
+    public GameContext Context => Get<GameContext>("_gameContext");
+
+    public Resources.ResourceManager Resources => Context.ResourceManager;
 
     public T Get<T>(string field) => (T)Field(field).GetValue(this);
 
