@@ -87,6 +87,32 @@ public class PlayTests
     }
 
     [Fact]
+    public void PixelsFlyIntoTheTallyAndADrainTakesBetweenOneAndAHalfAndTwoAndAHalfSeconds()
+    {
+        using var game = GameDriver.BeginPlay();
+        game.Press(Keys.G);
+        game.Get<Effects.PixelDebrisField>("_pixelDebris").SpawnBurst(new Vector2(540, 600), new Random(1));
+        game.Seconds(5);
+        Assert.Equal(5, game.Get<int>("_pixelsCollected"));
+
+        // 100 pixels would take 1.1 s at 90 per second: the floor is 1.2 s.
+        game.Set("_pixelsCollected", 100);
+        game.Call("BeginPixelDrainToward", 0);
+        game.Seconds(1.1);
+        Assert.True(game.Get<int>("_pixelsCollected") > 0);
+        game.Seconds(0.15);
+        Assert.Equal(0, game.Get<int>("_pixelsCollected"));
+
+        // 500 would take 5.6 s: the ceiling is 2.5 s.
+        game.Set("_pixelsCollected", 500);
+        game.Call("BeginPixelDrainToward", 0);
+        game.Seconds(2.4);
+        Assert.True(game.Get<int>("_pixelsCollected") > 0);
+        game.Seconds(0.15);
+        Assert.Equal(0, game.Get<int>("_pixelsCollected"));
+    }
+
+    [Fact]
     public void TestKeysJumpUpgradeToggleGodModeAddPointsAndClear()
     {
         using var game = GameDriver.BeginPlay();
