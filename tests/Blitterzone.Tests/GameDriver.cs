@@ -37,6 +37,8 @@ public sealed class GameDriver : Game1
         for (int i = 0; i < frames; i++)
         {
             _total += elapsed;
+            // As Game.Tick does before each Update: recycles finished sound instances.
+            FrameworkDispatcher.Update();
             Update(new GameTime(_total, elapsed));
         }
     }
