@@ -58,6 +58,7 @@ public class StageTests
 
         game.Reach("Ready", 10);
         Assert.Equal(2, game.Get<int>("_stageNumber"));
+        Assert.Contains(new Color(0xb0, 0xb0, 0x40), game.Frame()); // the Guns 1 part on the ship
     }
 
     [Fact]
