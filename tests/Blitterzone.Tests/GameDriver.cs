@@ -92,6 +92,15 @@ public sealed class GameDriver : Game1
         return game;
     }
 
+    /// <summary>Puts an alien bullet on the player's ship.</summary>
+    public Projectiles.AlienBullet ShootPlayer()
+    {
+        Rectangle ship = Get<Player.PlayerShip>("_player").Bounds;
+        var bullet = new Projectiles.AlienBullet(new Vector2(ship.Center.X, ship.Center.Y), 16, 32, 0.375f);
+        Get<List<Projectiles.AlienBullet>>("_alienBullets").Add(bullet);
+        return bullet;
+    }
+
     public void Reach(string state, double maxSeconds) => StepUntil(() => State == state, maxSeconds, state);
 
     public string State => Get<object>("_gameState").ToString();

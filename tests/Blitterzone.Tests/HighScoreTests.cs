@@ -1,7 +1,4 @@
 using Blitterzone.HighScores;
-using Blitterzone.Player;
-using Blitterzone.Projectiles;
-using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -19,8 +16,7 @@ public class HighScoreTests
         {
             game.Set("_score", 12345);
             game.Set("_lives", 1);
-            Rectangle ship = game.Get<PlayerShip>("_player").Bounds;
-            game.Get<List<AlienBullet>>("_alienBullets").Add(new AlienBullet(new Vector2(ship.Center.X, ship.Center.Y), 16, 32, 0.375f));
+            game.ShootPlayer();
             game.Reach("GameOver", 20);
             game.Reach("EnterInitials", 6);
 

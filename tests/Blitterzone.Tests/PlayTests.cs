@@ -11,12 +11,6 @@ public class PlayTests
 {
     static readonly Color LifeIcon = new(0xf0, 0xc8, 0xa0);
 
-    static void ShootPlayer(GameDriver game)
-    {
-        Rectangle ship = game.Get<PlayerShip>("_player").Bounds;
-        game.Get<List<AlienBullet>>("_alienBullets").Add(new AlienBullet(new Vector2(ship.Center.X, ship.Center.Y), 16, 32, 0.375f));
-    }
-
     [Fact]
     public void FireStartsAGameThroughTheBriefAndStageBanner()
     {
@@ -44,7 +38,7 @@ public class PlayTests
         using var game = GameDriver.BeginPlay();
         game.Set("_pixelsCollected", 300);
 
-        ShootPlayer(game);
+        game.ShootPlayer();
         game.Step();
         Assert.Equal("PlayerDying", game.State);
         Assert.False(game.Get<PlayerShip>("_player").IsAlive);
@@ -56,7 +50,7 @@ public class PlayTests
 
         game.Reach("Playing", 10);
         game.Set("_lives", 1);
-        ShootPlayer(game);
+        game.ShootPlayer();
         game.Reach("GameOver", 20);
     }
 

@@ -39,9 +39,7 @@ public class PowerUpTests
         beams.Clear();
 
         Catch(game, PowerUpKind.Invulnerability);
-        Rectangle ship = player.Bounds;
-        var bullet = new AlienBullet(new Vector2(ship.Center.X, ship.Center.Y), 16, 32, 0.375f);
-        game.Get<List<AlienBullet>>("_alienBullets").Add(bullet);
+        AlienBullet bullet = game.ShootPlayer();
         game.Step();
         Assert.True(player.IsAlive);
         Assert.True(bullet.IsReflected);
