@@ -75,21 +75,27 @@ public sealed class GameDriver : Game1
         return pixels;
     }
 
-    /// <summary>
-    /// Fires on the title screen and plays through the mission brief to the first stage. The brief
-    /// waits for the intro music, which plays in real time, so those frames sleep a little.
-    /// </summary>
+    /// <summary>Fires on the title screen and plays through the mission brief to the first stage.</summary>
     public static GameDriver BeginPlay()
     {
         var game = Start();
         game.Press(Keys.Space);
-        for (int i = 0; i < 3000 && game.State == "MissionBrief"; i++)
-        {
-            game.Step();
-            Thread.Sleep(1);
-        }
+        game.PlayThroughBrief();
         game.Reach("Playing", 10);
         return game;
+    }
+
+    /// <summary>
+    /// Steps while the mission brief shows. It waits for the intro music, which plays in real
+    /// time, so these frames sleep a little.
+    /// </summary>
+    public void PlayThroughBrief()
+    {
+        for (int i = 0; i < 3000 && State == "MissionBrief"; i++)
+        {
+            Step();
+            Thread.Sleep(1);
+        }
     }
 
     /// <summary>Puts an alien bullet on the player's ship.</summary>

@@ -18,11 +18,7 @@ public class PlayTests
         game.Press(Keys.Enter);
         Assert.Equal("MissionBrief", game.State);
 
-        for (int i = 0; i < 3000 && game.State == "MissionBrief"; i++)
-        {
-            game.Step();
-            Thread.Sleep(1);
-        }
+        game.PlayThroughBrief();
         Assert.Equal("Ready", game.State);
         Assert.True(game.Get<bool>("_readyShowsStageNumber"));
 
