@@ -267,9 +267,6 @@ public class PlayerShip
             _explosion.SetCentre(GetCentre());
             _explosion.Update(elapsedSeconds);
 
-            if (_explosion.IsComplete)
-                _explosion = null;
-
             // No movement or firing happens while an explosion exists.
             return;
         }

@@ -38,6 +38,8 @@ public class PlayTests
         game.Step();
         Assert.Equal("PlayerDying", game.State);
         Assert.False(game.Get<PlayerShip>("_player").IsAlive);
+        game.StepUntil(() => game.State != "PlayerDying", 2, "explosion end");
+        Assert.True(game.Get<PlayerShip>("_player").IsExplosionComplete);
 
         game.Reach("Ready", 20);
         Assert.Equal(0, game.Get<int>("_pixelsCollected"));
