@@ -538,7 +538,7 @@ public class PlayerShip
 
     public void Draw(SpriteBatch spriteBatch, ResourceManager resources, Color? tint = null)
     {
-        bool shipVisible = IsAlive && (_explosion == null || _explosion.FrameNumber < 4);
+        bool shipVisible = _explosion != null ? _explosion.FrameNumber < 4 : IsAlive;
 
         if (shipVisible)
         {
