@@ -3570,7 +3570,7 @@ public class Game1 : Game
         // Random.Shared is used so that drawing never consumes the seeded game Random. Draw calls
         // do not map one to one onto updates, so using _rng here would shift every later spawn,
         // drop and target choice.
-        if (HasActivePowerUp())
+        if (IsPowerUpActive(PowerUpKind.Invulnerability))
             invulnerabilityTint = Random.Shared.Next(2) == 0 ? Color.Blue : Color.White;
 
         _player?.Draw(spriteBatch, resources, invulnerabilityTint);
