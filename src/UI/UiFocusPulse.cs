@@ -9,12 +9,12 @@ public static class UiFocusPulse
 
     private const float SPEED = 4f;
 
-    private static float Seconds => Environment.TickCount64 / 1000f;
+    private static double Seconds => Environment.TickCount64 / 1000.0;
 
     public static float BorderBrightness()
     {
         // Cycles from BORDER_MIN to BORDER_MAX about every 1.57 s, shared by all callers.
-        float t = 0.5f + 0.5f * MathF.Sin(Seconds * SPEED);
+        float t = 0.5f + 0.5f * (float)Math.Sin(Seconds * SPEED);
         return BORDER_MIN + (BORDER_MAX - BORDER_MIN) * t;
     }
 }
