@@ -560,7 +560,7 @@ public class Game1 : Game
         int shipWidth = PlayerShip.GetShipPixelWidth(resources, _shipLoadout);
         _playerStartPosition = new Vector2(
             (_gameContext.VirtualWidth - playerHullTexture.Width * PLAYER_SHIP_SCALE) * 0.5f,
-            _gameContext.VirtualHeight - playerHullTexture.Height * PLAYER_SHIP_SCALE - INITIALS_SLOTS_GAP);
+            _gameContext.VirtualHeight - playerHullTexture.Height * PLAYER_SHIP_SCALE - PLAYER_BOTTOM_MARGIN);
         _player = new PlayerShip(_playerStartPosition, playerHullTexture.Width, playerHullTexture.Height, shipWidth, beamTexture.Width, beamTexture.Height, explosionTexture.Width, explosionTexture.Height, PLAYER_SHIP_SCALE, _gameContext.VirtualWidth, _gameContext.VirtualHeight, _shipLoadout);
 
         _alienFormation = AlienFormation.CreateStartingFormation(resources, _gameContext.VirtualWidth, _gameContext.VirtualHeight, ALIEN_TOP_MARGIN, _stageNumber, _rng);
@@ -593,10 +593,10 @@ public class Game1 : Game
         _alienBullets.Clear();
         ClearPowerUps();
         ClearBossBattle();
-        // Stage 15, the value of BOSS_OUTER_ALIEN_COUNT, is the boss stage. DebugJumpToNextStage
-        // and IsBossStageCombat compare against the same constant, so all three move together if
-        // it changes.
-        if (_stageNumber == BOSS_OUTER_ALIEN_COUNT)
+        // Stage 15, AlienFormation.BOSS_STAGE, is the boss stage. DebugJumpToNextStage and
+        // IsBossStageCombat compare against the same constant, so all three move together if it
+        // changes.
+        if (_stageNumber == AlienFormation.BOSS_STAGE)
             BeginBossBattle();
         _player.MovementEnabled = true;
         _player.FiringEnabled = false;
@@ -805,7 +805,7 @@ public class Game1 : Game
         _player.MovementEnabled = false;
         _player.FiringEnabled = false;
         _player.BeginSmoothMove(
-            _player.CreateOffscreenTopCentreTarget(_gameContext.VirtualWidth, HUD_CENTER_GAP),
+            _player.CreateOffscreenTopCentreTarget(_gameContext.VirtualWidth),
             VICTORY_FLY_AWAY_SECONDS,
             useSineEase: true);
     }
@@ -816,7 +816,7 @@ public class Game1 : Game
     /// </summary>
     void DebugJumpToNextStage()
     {
-        if (_stageNumber >= BOSS_OUTER_ALIEN_COUNT)
+        if (_stageNumber >= AlienFormation.BOSS_STAGE)
             return;
 
         _mothership = null;
@@ -1765,7 +1765,7 @@ public class Game1 : Game
 
     bool IsBossStageCombat()
     {
-        return _stageNumber >= BOSS_OUTER_ALIEN_COUNT &&
+        return _stageNumber >= AlienFormation.BOSS_STAGE &&
                _gameState is GameState.Ready or GameState.Playing or GameState.PlayerDying or GameState.Reforming or GameState.LifeLostWait;
     }
 
@@ -2028,7 +2028,7 @@ public class Game1 : Game
         float anchorY = _gameContext.VirtualHeight - LIFE_ICON_PADDING_Y - anchorSize;
         float x = LIFE_ICON_PADDING_X + otherLives * (lifeIconWidth + LIFE_ICON_GAP);
         if (otherLives > 0)
-            x += LIFE_ICON_GAP;
+            x += POWER_UP_HUD_GAP;
         float y = anchorY + (anchorSize - iconHeight) * 0.5f;
 
         return new Vector2(x, y);
