@@ -324,7 +324,7 @@ public class Game1 : Game
     int _victoryLivesAtStart;
     int _victoryTotalScore;
     HighScoreTable _highScoreTable;
-    readonly char[] _initialsBuffer = new char[3];
+    readonly char[] _initialsBuffer = new char[HighScoreTable.INITIALS_LENGTH];
     int _initialsSlotIndex;
     int _initialsAlphabetIndex;
     float _initialsCountdown;
@@ -1591,7 +1591,7 @@ public class Game1 : Game
             return;
 
         // The kind is chosen by numeric value, uniformly from 0 to 4 of PowerUpKind.
-        PowerUpKind kind = (PowerUpKind)_rng.Next(5);
+        PowerUpKind kind = (PowerUpKind)_rng.Next(PowerUp.KIND_COUNT);
         Texture2D texture = _gameContext.ResourceManager.GetTexture(PowerUp.GetResourceKey(kind));
         if (texture == null)
             return;
@@ -2724,7 +2724,7 @@ public class Game1 : Game
         _initialsBuffer[_initialsSlotIndex] = picked == '_' ? ' ' : picked;
         _initialsSlotIndex++;
         // Filling the third slot commits at once, with no need to select the end entry.
-        if (_initialsSlotIndex >= 3)
+        if (_initialsSlotIndex >= HighScoreTable.INITIALS_LENGTH)
             CommitInitialsAndShowTable();
     }
 
@@ -3675,7 +3675,7 @@ public class Game1 : Game
     {
         // A border brightness of 0.55 maps to the minimum selected fill, and 1.0 maps to the
         // maximum.
-        float pulse = (UiFocusPulse.BorderBrightness() - 0.55f) / 0.45f;
+        float pulse = (UiFocusPulse.BorderBrightness() - UiFocusPulse.BORDER_MIN) / (UiFocusPulse.BORDER_MAX - UiFocusPulse.BORDER_MIN);
         return DOCK_ROW_FILL_SELECTED_MIN + (DOCK_ROW_FILL_SELECTED_MAX - DOCK_ROW_FILL_SELECTED_MIN) * pulse;
     }
 
@@ -3921,12 +3921,12 @@ public class Game1 : Game
             Texture2D frame = resources.GetTexture(RulesAlienFrame(kind, useFrameB: false));
             if (frame != null)
             {
-                alienColumnWidth = Math.Max(alienColumnWidth, frame.Width * 1.125f);
-                alienRowHeight = Math.Max(alienRowHeight, frame.Height * 1.125f);
+                alienColumnWidth = Math.Max(alienColumnWidth, frame.Width * AlienFormation.ANIMATED_ALIEN_DRAW_SCALE);
+                alienRowHeight = Math.Max(alienRowHeight, frame.Height * AlienFormation.ANIMATED_ALIEN_DRAW_SCALE);
             }
         }
 
-        float introStackHeight = line1ASize.Y + 10f + line1BSize.Y + rowLineGap + line2Size.Y + rowLineGap + line3Size.Y;
+        float introStackHeight = line1ASize.Y + RULES_WRAPPED_LINE_GAP + line1BSize.Y + rowLineGap + line2Size.Y + rowLineGap + line3Size.Y;
         float scoreRowHeight = Math.Max(alienRowHeight, scoreLineSize.Y);
         float scoreBlockWidth = alienColumnWidth + RULES_SPRITE_SCORE_GAP + scoreLineSize.X;
         float totalWidth = scoreBlockWidth * RULES_SCORE_COLUMNS + RULES_COLUMN_GAP;
@@ -3946,9 +3946,9 @@ public class Game1 : Game
         float[] introLineTops =
         [
             introTop,
-            introTop + line1ASize.Y + 10f,
-            introTop + line1ASize.Y + 10f + line1BSize.Y + rowLineGap,
-            introTop + line1ASize.Y + 10f + line1BSize.Y + rowLineGap + line2Size.Y + rowLineGap
+            introTop + line1ASize.Y + RULES_WRAPPED_LINE_GAP,
+            introTop + line1ASize.Y + RULES_WRAPPED_LINE_GAP + line1BSize.Y + rowLineGap,
+            introTop + line1ASize.Y + RULES_WRAPPED_LINE_GAP + line1BSize.Y + rowLineGap + line2Size.Y + rowLineGap
         ];
         Vector2[] introSizes = [line1ASize, line1BSize, line2Size, line3Size];
         Color[] introColours = [RulesIntroColor1, RulesIntroColor1, RulesIntroColor2, RulesIntroColor3];
@@ -3985,7 +3985,7 @@ public class Game1 : Game
         Vector2 promptSize = showPressFire ? font.MeasureString(PRESS_FIRE_PROMPT) * HUD_FONT_SCALE : Vector2.Zero;
         // Height is reserved for 10 table lines and 9 gaps, plus a 48-unit gap above the prompt,
         // whatever the table currently holds.
-        float linesHeight = 10 * lineSize.Y + 9 * HIGH_SCORE_LINE_GAP;
+        float linesHeight = HighScoreTable.CAPACITY * lineSize.Y + (HighScoreTable.CAPACITY - 1) * HIGH_SCORE_LINE_GAP;
         float totalHeight = titleSize.Y + HIGH_SCORE_TITLE_GAP + linesHeight
             + (showPressFire ? 48f + promptSize.Y : 0f);
         return (_gameContext.VirtualHeight - totalHeight) * 0.5f;
@@ -4017,7 +4017,7 @@ public class Game1 : Game
         Texture2D spriteFrame = resources.GetTexture(RulesAlienFrame(kind, _rulesUseFrameB));
         if (spriteFrame != null)
         {
-            float entryScale = 1.125f;
+            float entryScale = AlienFormation.ANIMATED_ALIEN_DRAW_SCALE;
             float drawWidth = spriteFrame.Width * entryScale;
             float drawHeight = spriteFrame.Height * entryScale;
             float drawX = columnX + (alienColumnWidth - drawWidth) * 0.5f;
@@ -4063,7 +4063,7 @@ public class Game1 : Game
         string sampleLine = FormatHighScoreLine(1, "WWW", 999999);
         Vector2 lineSize = font.MeasureString(sampleLine) * HUD_FONT_SCALE;
         Vector2 promptSize = showPressFire ? font.MeasureString(PRESS_FIRE_PROMPT) * HUD_FONT_SCALE : Vector2.Zero;
-        float linesHeight = 10 * lineSize.Y + 9 * HIGH_SCORE_LINE_GAP;
+        float linesHeight = HighScoreTable.CAPACITY * lineSize.Y + (HighScoreTable.CAPACITY - 1) * HIGH_SCORE_LINE_GAP;
         float totalHeight = titleSize.Y + HIGH_SCORE_TITLE_GAP + linesHeight
             + (showPressFire ? 48f + promptSize.Y : 0f);
         float stackTop = (_gameContext.VirtualHeight - totalHeight) * 0.5f;
@@ -4204,7 +4204,7 @@ public class Game1 : Game
 
     string FormatInitialsSlots()
     {
-        char[] chars = new char[3];
+        char[] chars = new char[HighScoreTable.INITIALS_LENGTH];
         for (int i = 0; i < chars.Length; i++)
         {
             char c = _initialsBuffer[i];
@@ -4212,7 +4212,7 @@ public class Game1 : Game
         }
 
         // The slot awaiting the next pick shows as an underscore.
-        if (_initialsSlotIndex < 3 && _initialsBuffer[_initialsSlotIndex] == ' ')
+        if (_initialsSlotIndex < HighScoreTable.INITIALS_LENGTH && _initialsBuffer[_initialsSlotIndex] == ' ')
             chars[_initialsSlotIndex] = '_';
 
         return new string(chars);

@@ -156,9 +156,9 @@ public sealed class AlienFormation
         // t runs from 0 to 1 over content stages 1 to 4 and stays at 1 after that. Content 1 gives
         // a fire interval scale of 2.4 and at most 2 bullets. Content 3 gives t = 2/3, a scale of
         // about 1.47 and 4 bullets. Content 4 and later give a scale of 1 and 5 bullets.
-        float t = (Math.Clamp(contentStage, 1, 4) - 1) / 3f;
+        float t = (Math.Clamp(contentStage, 1, MAX_FIRE_SCALING_STAGE) - 1) / (MAX_FIRE_SCALING_STAGE - 1f);
         _fireIntervalScale = MathHelper.Lerp(STAGE1_FIRE_INTERVAL_SCALE, 1f, t);
-        _maxAlienBulletsOnScreen = Math.Max(1, (int)MathF.Round(MathHelper.Lerp(2f, 5f, t)));
+        _maxAlienBulletsOnScreen = Math.Max(1, (int)MathF.Round(MathHelper.Lerp(2f, MAX_ALIEN_BULLETS_ON_SCREEN, t)));
         // These calls must come after _fireIntervalScale is set, because both fire schedules
         // multiply by it. A zero scale would make the first shots immediate.
         ScheduleNextFire();
@@ -544,11 +544,11 @@ public sealed class AlienFormation
             rowFramesB = new ResourceKey?[] { rowAFrameB, rowBFrameB, rowCFrameB };
             rowScales = new[] { ANIMATED_ALIEN_DRAW_SCALE, ANIMATED_ALIEN_DRAW_SCALE, ANIMATED_ALIEN_DRAW_SCALE };
             rowKinds = new[] { rowAKind, rowBKind, rowCKind };
-            rowTwoHit = new bool[3];
+            rowTwoHit = new bool[BASE_ROW_COUNT];
             rowWrapDive = new[] { useAlien05, false, false };
             rowMinions = new[] { false, useAlien06, false };
             rowSlotDrop = new[] { false, false, useAlien07 };
-            rowReflectiveShield = new bool[3];
+            rowReflectiveShield = new bool[BASE_ROW_COUNT];
         }
 
         // Size the cell gap from the actual rendered size of the largest sprite among all rows, at the render scale.
@@ -1868,7 +1868,7 @@ public sealed class AlienFormation
     private void ScheduleNextDiveFire()
     {
         // The base interval is 0.45 to 0.85 s, times _fireIntervalScale.
-        _diveFireCooldown = (MIN_FIRE_INTERVAL_SECONDS + ((float)_random.NextDouble() * (MAX_DIVE_FIRE_INTERVAL_SECONDS - MIN_FIRE_INTERVAL_SECONDS))) * _fireIntervalScale;
+        _diveFireCooldown = (MIN_DIVE_FIRE_INTERVAL_SECONDS + ((float)_random.NextDouble() * (MAX_DIVE_FIRE_INTERVAL_SECONDS - MIN_DIVE_FIRE_INTERVAL_SECONDS))) * _fireIntervalScale;
     }
 
     public void Draw(SpriteBatch spriteBatch, ResourceManager resources)

@@ -516,7 +516,7 @@ public class PlayerShip
             beams.Add(new Beam(
                 new Vector2(xPos, spawnY),
                 beamTextureWidth, beamTextureHeight,
-                EFFECT_DRAW_SCALE, 1200f, 1f));
+                EFFECT_DRAW_SCALE, Beam.DEFAULT_SPEED, 1f));
         }
 
         // Tier 0 fires the centre beam only, tiers 1–2 fire two side beams, and tier 3 or higher
