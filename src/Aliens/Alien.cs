@@ -390,9 +390,9 @@ public class Alien
   {
     // There is a 65% chance of a turning phase, otherwise a straight one. Each phase lasts 0.35 to
     // 1.75 s. Turns run at 0.35 to 2.45 rad/s in a random direction.
-    var fly = _minionRandom!.NextDouble() < 0.65;
+    var turning = _minionRandom!.NextDouble() < 0.65;
     _minionTurnPhaseRemaining = 0.35f + ((float)_minionRandom.NextDouble() * 1.4f);
-    if (!fly)
+    if (!turning)
     {
       _minionTurnRateRadians = 0f;
       return;
@@ -740,7 +740,7 @@ public class Alien
     _isTurncoat = false;
     _knockVelocity = outward * SHIELD_KNOCK_SPEED;
     // The push is 40 units along the outward direction, applied once at the moment of the bounce.
-    _position += outward * SLOT_DROP_BOTTOM_MARGIN;
+    _position += outward * 40f;
     FaceDirection(outward);
   }
 
@@ -1100,7 +1100,7 @@ public class Alien
     bool useAlternateFrame)
   {
     // The sprite disappears at explosion frame 4, the same frame that IsAlive goes false.
-    if ((IsAlive && (_explosion == null || _explosion.FrameNumber < 4)))
+    if (IsAlive && (_explosion == null || _explosion.FrameNumber < 4))
     {
       var frame = useAlternateFrame && _frameB.HasValue ? _frameB.Value : _frameA;
       var texture = resources.GetTexture(frame);

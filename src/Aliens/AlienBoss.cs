@@ -376,7 +376,7 @@ namespace Blitterzone.Aliens
             float minX = MOVE_MARGIN;
             float maxX = _virtualWidth - MOVE_MARGIN - spriteWidth;
             float minY = MOVE_MARGIN;
-            float maxY = (_virtualHeight * SHRAPNEL_SPAWN_RADIUS_FRACTION) - spriteHeight;
+            float maxY = (_virtualHeight * 0.55f) - spriteHeight;
 
             // Sprite may be wider than the margin band; fall back to screen bounds.
             if (maxX < minX)

@@ -578,10 +578,10 @@ public sealed class AlienFormation
 
         for (int rowIndex = 0; rowIndex < rowCount; rowIndex++)
         {
-            Texture2D curTex = rowTextures[rowIndex];
-            float cs = rowScales[rowIndex];
-            float scaledW = curTex.Width * cs;
-            float scaledH = curTex.Height * cs;
+            Texture2D rowTexture = rowTextures[rowIndex];
+            float rowScale = rowScales[rowIndex];
+            float scaledW = rowTexture.Width * rowScale;
+            float scaledH = rowTexture.Height * rowScale;
             bool useTwoHit = rowTwoHit[rowIndex];
             bool useWrapDive = rowWrapDive[rowIndex];
             bool useMinions = rowMinions[rowIndex];
@@ -606,11 +606,11 @@ public sealed class AlienFormation
                         rowKinds[rowIndex],
                         rowFrames[rowIndex],
                         rowFramesB[rowIndex],
-                        curTex.Width,
-                        curTex.Height,
+                        rowTexture.Width,
+                        rowTexture.Height,
                         explosionTexture.Width,
                         explosionTexture.Height,
-                        cs,
+                        rowScale,
                         useTwoHit ? ALIEN04_HITS_TO_DESTROY : 1,
                         useTwoHit,
                         useTwoHit,

@@ -95,9 +95,9 @@ public sealed class EntryPath
         // direction of travel. Near an end the clamping shortens the span. A path with no extent
         // there falls back to straight down.
         const float probe = 6f;
-        var ahead = SampleAtDistance(distance - probe);
-        var behind = SampleAtDistance(distance + probe);
-        var tangent = behind - ahead;
+        var behind = SampleAtDistance(distance - probe);
+        var ahead = SampleAtDistance(distance + probe);
+        var tangent = ahead - behind;
         if (tangent.LengthSquared() < 0.0001f)
         {
             return new Vector2(0f, 1f);
@@ -114,8 +114,8 @@ public sealed class EntryPath
         // radius grows from 60 to 160 over 1.85 turns, about 666°. The sign of the sweep mirrors
         // the spin for the right side.
         float loopY = virtualHeight * 0.38f;
-        float grandRadius = 60f;
-        float growRadius = 160f;
+        float startRadius = 60f;
+        float endRadius = 160f;
         float centerX = fromLeft ? virtualWidth * 0.34f : virtualWidth * 0.66f;
         float centerY = loopY + 40f;
         float startAngle = fromLeft ? MathF.PI : 0f;
@@ -125,10 +125,10 @@ public sealed class EntryPath
         {
             new(fromLeft ? -80f : virtualWidth + 80f, loopY - 40f),
             new(fromLeft ? 180f : virtualWidth - 180f, loopY + 10f),
-            new(centerX + MathF.Cos(startAngle) * grandRadius, centerY + MathF.Sin(startAngle) * grandRadius)
+            new(centerX + MathF.Cos(startAngle) * startRadius, centerY + MathF.Sin(startAngle) * startRadius)
         };
 
-        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), grandRadius, growRadius, startAngle, sweep, 40);
+        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), startRadius, endRadius, startAngle, sweep, 40);
         // A blend point partway from the loop centre to home softens the final approach.
         waypoints.Add(new Vector2(
             MathHelper.Lerp(centerX, home.X, 0.6f),
@@ -142,8 +142,8 @@ public sealed class EntryPath
     public static EntryPath FromTop(bool fromLeftHalf, Vector2 home, int virtualWidth)
     {
         float entryX = fromLeftHalf ? virtualWidth * 0.28f : virtualWidth * 0.72f;
-        float grandRadius = 65f;
-        float growRadius = 200f;
+        float startRadius = 65f;
+        float endRadius = 200f;
         float centerX = fromLeftHalf ? virtualWidth * 0.36f : virtualWidth * 0.64f;
         // The loop height is a fixed 340 units, independent of the viewport height.
         float centerY = 340f;
@@ -154,10 +154,10 @@ public sealed class EntryPath
         {
             new(entryX, -90f),
             new(entryX + (fromLeftHalf ? 40f : -40f), 140f),
-            new(centerX + MathF.Cos(startAngle) * grandRadius, centerY + MathF.Sin(startAngle) * grandRadius)
+            new(centerX + MathF.Cos(startAngle) * startRadius, centerY + MathF.Sin(startAngle) * startRadius)
         };
 
-        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), grandRadius, growRadius, startAngle, sweep, 48);
+        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), startRadius, endRadius, startAngle, sweep, 48);
         waypoints.Add(new Vector2(
             MathHelper.Lerp(centerX, home.X, 0.5f),
             MathHelper.Lerp(centerY, home.Y, 0.4f)));
@@ -225,8 +225,8 @@ public sealed class EntryPath
 
     public static EntryPath FromBottomCorner(bool fromLeft, Vector2 home, int virtualWidth, int virtualHeight)
     {
-        float grandRadius = 65f;
-        float growRadius = 200f;
+        float startRadius = 65f;
+        float endRadius = 200f;
         float centerX = fromLeft ? virtualWidth * 0.32f : virtualWidth * 0.68f;
         float centerY = virtualHeight * 0.55f;
         // Start angles of 135° or 45° put the loop start on the lower side facing the entering
@@ -239,10 +239,10 @@ public sealed class EntryPath
             new(fromLeft ? -60f : virtualWidth + 60f, virtualHeight + 80f),
             new(fromLeft ? 140f : virtualWidth - 140f, virtualHeight - 40f),
             new(fromLeft ? 280f : virtualWidth - 280f, virtualHeight * 0.72f),
-            new(centerX + MathF.Cos(startAngle) * grandRadius, centerY + MathF.Sin(startAngle) * grandRadius)
+            new(centerX + MathF.Cos(startAngle) * startRadius, centerY + MathF.Sin(startAngle) * startRadius)
         };
 
-        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), grandRadius, growRadius, startAngle, sweep, 48);
+        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), startRadius, endRadius, startAngle, sweep, 48);
         waypoints.Add(new Vector2(
             MathHelper.Lerp(centerX, home.X, 0.5f),
             MathHelper.Lerp(centerY, home.Y, 0.45f)));
@@ -256,8 +256,8 @@ public sealed class EntryPath
         // The ship enters from the side opposite its home, so it crosses the screen.
         bool fromLeft = !homeOnLeft;
         float loopY = virtualHeight * 0.4f;
-        float grandRadius = 55f;
-        float growRadius = 150f;
+        float startRadius = 55f;
+        float endRadius = 150f;
         float centerX = virtualWidth * 0.5f;
         float centerY = loopY + 60f;
         float startAngle = fromLeft ? MathF.PI : 0f;
@@ -268,10 +268,10 @@ public sealed class EntryPath
             new(fromLeft ? -80f : virtualWidth + 80f, loopY - 60f),
             new(fromLeft ? virtualWidth * 0.25f : virtualWidth * 0.75f, loopY),
             new(virtualWidth * 0.5f, loopY + 20f),
-            new(centerX + MathF.Cos(startAngle) * grandRadius, centerY + MathF.Sin(startAngle) * grandRadius)
+            new(centerX + MathF.Cos(startAngle) * startRadius, centerY + MathF.Sin(startAngle) * startRadius)
         };
 
-        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), grandRadius, growRadius, startAngle, sweep, 40);
+        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), startRadius, endRadius, startAngle, sweep, 40);
         waypoints.Add(new Vector2(
             MathHelper.Lerp(centerX, home.X, 0.55f),
             MathHelper.Lerp(centerY, home.Y, 0.4f)));
@@ -287,8 +287,8 @@ public sealed class EntryPath
         // is 280.
         float laneOffset = (lane - 1) * 120f;
         float entryX = (fromLeftHalf ? virtualWidth * 0.22f : virtualWidth * 0.78f) + laneOffset * 0.15f;
-        float grandRadius = 70f;
-        float growRadius = 220f;
+        float startRadius = 70f;
+        float endRadius = 220f;
         float centerX = (fromLeftHalf ? virtualWidth * 0.34f : virtualWidth * 0.66f) + laneOffset * 0.25f;
         // The clamp keeps the loop centre at least 180 from each side whatever the lane offset.
         centerX = MathHelper.Clamp(centerX, 180f, virtualWidth - 180f);
@@ -302,9 +302,9 @@ public sealed class EntryPath
         };
 
         waypoints.Add(new Vector2(entryX + (fromLeftHalf ? 50f : -50f), 120f + lane * 30f));
-        waypoints.Add(new Vector2(centerX + MathF.Cos(startAngle) * grandRadius, centerY + MathF.Sin(startAngle) * grandRadius));
+        waypoints.Add(new Vector2(centerX + MathF.Cos(startAngle) * startRadius, centerY + MathF.Sin(startAngle) * startRadius));
 
-        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), grandRadius, growRadius, startAngle, sweep, 48);
+        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), startRadius, endRadius, startAngle, sweep, 48);
         waypoints.Add(new Vector2(
             MathHelper.Lerp(centerX, home.X, 0.5f),
             MathHelper.Lerp(centerY, home.Y, 0.4f)));
@@ -316,8 +316,8 @@ public sealed class EntryPath
     public static EntryPath FromSideSweep(bool fromLeft, Vector2 home, int virtualWidth, int virtualHeight)
     {
         float loopY = virtualHeight * 0.36f;
-        float grandRadius = 50f;
-        float growRadius = 140f;
+        float startRadius = 50f;
+        float endRadius = 140f;
         float centerX = fromLeft ? virtualWidth * 0.62f : virtualWidth * 0.38f;
         float centerY = loopY + 80f;
         float startAngle = fromLeft ? MathF.PI : 0f;
@@ -329,10 +329,10 @@ public sealed class EntryPath
             new(fromLeft ? 200f : virtualWidth - 200f, loopY - 20f),
             new(fromLeft ? virtualWidth * 0.45f : virtualWidth * 0.55f, loopY + 40f),
             new(fromLeft ? virtualWidth * 0.7f : virtualWidth * 0.3f, loopY + 70f),
-            new(centerX + MathF.Cos(startAngle) * grandRadius, centerY + MathF.Sin(startAngle) * grandRadius)
+            new(centerX + MathF.Cos(startAngle) * startRadius, centerY + MathF.Sin(startAngle) * startRadius)
         };
 
-        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), grandRadius, growRadius, startAngle, sweep, 36);
+        AppendGrowingLoop(waypoints, new Vector2(centerX, centerY), startRadius, endRadius, startAngle, sweep, 36);
         waypoints.Add(new Vector2(
             MathHelper.Lerp(centerX, home.X, 0.55f),
             MathHelper.Lerp(centerY, home.Y, 0.4f)));
@@ -453,7 +453,7 @@ public sealed class EntryPath
     {
         if (waypoints.Count == 0)
         {
-            // An empty path samples as Vector2.Zero and reports a length of 1.
+            // An empty path samples as Vector2.Zero and reports a length of 0.
             return new EntryPath(Array.Empty<Vector2>(), Array.Empty<float>(), 0f);
         }
 

@@ -286,7 +286,7 @@ public sealed class Starfield
         // Three size cohorts; movement speed varies with the cohort
         // (distant = slow, close = fast), reinforcing the parallax impression.
         int band = _random.Next(3);
-        (float minSpeed, int size, Color colour) profile = band switch
+        var (speed, size, colour) = band switch
         {
             // Distant dim specks: tiny 3px, slow, dimmed colour.
             0 => (28.0f + (float)_random.NextDouble() * 22.0f, MIN_STAR_SIZE, Dim(StarColours[_random.Next(StarColours.Length)], 0.45f)),
@@ -296,9 +296,6 @@ public sealed class Starfield
             _ => (95.0f + (float)_random.NextDouble() * 55.0f, MIN_STAR_SIZE + (_random.Next(2) == 0 ? 1 : 2), StarColours[_random.Next(StarColours.Length)]),
         };
 
-        float minSpeed = profile.minSpeed;
-        int size = profile.size;
-        Color colour = profile.colour;
         // Apply the global starfield opacity so the stars recede behind the
         // gameplay rather than competing with it for attention.
         colour = WithAlpha(colour, STAR_ALPHA);
@@ -307,7 +304,7 @@ public sealed class Starfield
         // after a star crosses the bottom edge).
         float startY = randomizeY
             ? (_random.Next(_virtualHeight / size)) * size
-            : -Math.Max(size, (int)(size + minSpeed * HYPERDRIVE_STREAK_PER_SPEED * _warpIntensity));
+            : -Math.Max(size, (int)(size + speed * HYPERDRIVE_STREAK_PER_SPEED * _warpIntensity));
         // X is snapped to a grid of the star's own size within [0, virtualWidth - size].
         int maxX = Math.Max(0, _virtualWidth - size);
         // X snaps to the same grid: width 320 and size 3 give Next(106), so X runs 0..315. Fields
@@ -319,7 +316,7 @@ public sealed class Starfield
             X = startX,
             Y = startY,
             // Per-star velocity, sampled once per star lifetime.
-            Speed = minSpeed,
+            Speed = speed,
             Colour = colour,
             Size = size,
         };

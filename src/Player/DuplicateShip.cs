@@ -60,7 +60,7 @@ public sealed class DuplicateShip
     {
         _loadout = player.Loadout;
         _scale = player.DrawScale;
-        _scaledHullWidth = player.ScaledHullWidthPublic;
+        _scaledHullWidth = player.ScaledHullWidth;
         _scaledHeight = player.Bounds.Height;
         _scaledShipWidth = player.Bounds.Width;
         _beamTextureWidth = player.BeamTextureWidth;
@@ -90,7 +90,7 @@ public sealed class DuplicateShip
 
         _loadout = player.Loadout;
         _scale = player.DrawScale;
-        _scaledHullWidth = player.ScaledHullWidthPublic;
+        _scaledHullWidth = player.ScaledHullWidth;
         _scaledHeight = player.Bounds.Height;
         _scaledShipWidth = player.Bounds.Width;
         _beamTextureWidth = player.BeamTextureWidth;

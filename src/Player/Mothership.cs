@@ -60,8 +60,8 @@ public sealed class Mothership
         }
 
         // A floor of 1 keeps the division below from reaching zero.
-        float deceleration = Math.Max(1f, brakeDistance);
-        if (!_isBraking && distance <= deceleration)
+        float clampedBrakeDistance = Math.Max(1f, brakeDistance);
+        if (!_isBraking && distance <= clampedBrakeDistance)
         {
             _isBraking = true;
             VelocityY = _cruiseSpeed;
@@ -71,7 +71,7 @@ public sealed class Mothership
         {
             // Uses v²/(2d) so constant deceleration reaches zero over the brake distance: cruise
             // 120 and distance 60 give 120 per second², stopping in 1 s.
-            float brakeDecel = _cruiseSpeed * _cruiseSpeed / (2f * deceleration);
+            float brakeDecel = _cruiseSpeed * _cruiseSpeed / (2f * clampedBrakeDistance);
             VelocityY = Math.Max(0f, VelocityY - brakeDecel * elapsedSeconds);
         }
         else

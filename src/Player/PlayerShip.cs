@@ -82,9 +82,6 @@ public class PlayerShip
     /// <summary>Top-left of the ship's hull sprite (same as Position).</summary>
     public Vector2 HullPosition => Position;
 
-    /// <summary>Horizontal span of the hull artwork in screen pixels (wings/engines may extend wider).</summary>
-    public float ScaledHullWidthPublic => ScaledHullWidth;
-
     public bool MovementEnabled { get; set; } = true;
     public bool FiringEnabled { get; set; } = true;
 
@@ -153,7 +150,8 @@ public class PlayerShip
         }
     }
 
-    private float ScaledHullWidth => _hullWidth * _scale;
+    /// <summary>Horizontal span of the hull artwork in screen pixels (wings/engines may extend wider).</summary>
+    public float ScaledHullWidth => _hullWidth * _scale;
     private float ScaledShipWidth => _shipWidth * _scale;
     private float ScaledHeight => _hullHeight * _scale;
     private float HorizontalOverhang => (ScaledShipWidth - ScaledHullWidth) * 0.5f;
@@ -502,14 +500,14 @@ public class PlayerShip
         float shipScale,
         int weaponTier)
     {
-        float fxW = beamTextureWidth * EFFECT_DRAW_SCALE;
-        float fxH = beamTextureHeight * EFFECT_DRAW_SCALE;
+        float beamWidth = beamTextureWidth * EFFECT_DRAW_SCALE;
+        float beamHeight = beamTextureHeight * EFFECT_DRAW_SCALE;
         // This is the left edge of a beam centred on the hull. Example: scaled hull 64 and beam
         // width 6 give hull X + 29.
-        float centerX = hullTopLeft.X + (scaledHullWidth - fxW) * 0.5f;
+        float centerX = hullTopLeft.X + (scaledHullWidth - beamWidth) * 0.5f;
         // The beam's bottom edge overlaps the hull top by 5 px. Example: a 16x32 beam texture
         // draws at 6x12, so spawnY = hull top - 7.
-        float spawnY = hullTopLeft.Y - fxH + BEAM_SPAWN_Y_OFFSET_PIXELS;
+        float spawnY = hullTopLeft.Y - beamHeight + BEAM_SPAWN_Y_OFFSET_PIXELS;
 
         void AddBeam(float xPos)
         {
