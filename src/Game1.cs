@@ -2039,7 +2039,7 @@ public class Game1 : Game
     /// </summary>
     bool HasActivePowerUp()
     {
-        return IsPowerUpActive((PowerUpKind?)null);
+        return IsPowerUpActive(null);
     }
 
     bool IsPowerUpActive(PowerUpKind? kind)
@@ -2048,7 +2048,7 @@ public class Game1 : Game
         {
             if (pickup.IsAlive &&
                 pickup.Phase == PowerUpPhase.Active &&
-                !(pickup.RemainingDuration <= 0f) &&
+                pickup.RemainingDuration > 0f &&
                 (!kind.HasValue || pickup.Kind == kind))
             {
                 return true;
@@ -3644,11 +3644,9 @@ public class Game1 : Game
 
         int rowsTop = inner.Y + (int)MathF.Ceiling(titleBottom) + DOCK_PANEL_TITLE_GAP;
         int rowsAreaHeight = Math.Max(0, inner.Bottom - rowsTop);
-        int launchRowHeight = DOCK_LAUNCH_ROW_HEIGHT;
         // The rows area, minus the launch row and two gaps, is split between the two upgrade rows.
         // For example, an area of 500 gives (500 − 96 − 20 − 20) / 2 = 182 per row.
-        int upgradeRowHeight = (Math.Max(0, rowsAreaHeight - launchRowHeight - DOCK_PANEL_ROW_GAP) - DOCK_PANEL_ROW_GAP) / 2;
-        int rowGap = DOCK_PANEL_ROW_GAP;
+        int upgradeRowHeight = (Math.Max(0, rowsAreaHeight - DOCK_LAUNCH_ROW_HEIGHT - DOCK_PANEL_ROW_GAP) - DOCK_PANEL_ROW_GAP) / 2;
         if (upgradeRowHeight <= 0)
             return;
 
@@ -3656,7 +3654,7 @@ public class Game1 : Game
         {
             Rectangle rowBounds = new(
                 inner.X,
-                rowsTop + row * (upgradeRowHeight + rowGap),
+                rowsTop + row * (upgradeRowHeight + DOCK_PANEL_ROW_GAP),
                 inner.Width,
                 upgradeRowHeight);
             DrawDockUpgradeRow(spriteBatch, resources, ui, rowBounds, row);
@@ -3665,9 +3663,9 @@ public class Game1 : Game
         int launchWidth = Math.Max(1, (int)(inner.Width * DOCK_LAUNCH_ROW_WIDTH_FRACTION));
         Rectangle launchBounds = new(
             inner.X + (inner.Width - launchWidth) / 2,
-            inner.Bottom - launchRowHeight,
+            inner.Bottom - DOCK_LAUNCH_ROW_HEIGHT,
             launchWidth,
-            launchRowHeight);
+            DOCK_LAUNCH_ROW_HEIGHT);
         DrawDockLaunchRow(spriteBatch, resources, ui, launchBounds);
     }
 

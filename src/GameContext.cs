@@ -191,7 +191,6 @@ public class GameContext
         float scaleX = usedWidth / (float)vw;
         float scaleY = usedHeight / (float)vh;
         ScaleMatrix = Matrix.CreateScale(scaleX, scaleY, 1f);
-        _ = Matrix.Invert(ScaleMatrix);
     }
 
     public void GetInputState()
@@ -199,7 +198,6 @@ public class GameContext
         // Refit every frame so changes to ScreenWidth or ScreenHeight take effect without a
         // separate call.
         ApplyLetterboxViewport();
-        var mouseState = Mouse.GetState();
 
         // Previous must take the old snapshot before the new read, or press edges are lost. Only
         // player one's gamepad is read.

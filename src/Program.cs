@@ -22,8 +22,6 @@ internal class Program
         {
             using var game = new Blitterzone.Game1();
             game.Run();
-            return;
-
         }
         catch (Exception ex)
         {

@@ -459,7 +459,7 @@ public sealed class PixelDebrisField
                 p.Colour,
                 p.Rotation,
                 PixelOrigin,
-                (float)p.Size,
+                p.Size,
                 SpriteEffects.None,
                 0f);
         }

@@ -190,9 +190,9 @@ public sealed class Ui
             return new Color(Vector3.One * brightness) * alpha;
 
         return new Color(
-            ((float)baseColor.R / 255f) * brightness,
-            ((float)baseColor.G / 255f) * brightness,
-            ((float)baseColor.B / 255f) * brightness) * alpha;
+            baseColor.R / 255f * brightness,
+            baseColor.G / 255f * brightness,
+            baseColor.B / 255f * brightness) * alpha;
     }
 
     /// <summary>
