@@ -41,7 +41,7 @@ public sealed class Ui
         Rectangle frameRectangle,
         float alpha = 1f,
         float brightness = 1f,
-        float scale = 1f,
+        float scale = INNER_PANEL_SCALE,
         bool drawBottom = true,
         float? borderBrightness = null,
         Color? tint = null,
@@ -200,7 +200,7 @@ public sealed class Ui
     /// </summary>
     public Rectangle GetInnerPanelContentRectangle(
         Rectangle frameRectangle,
-        float scale = 1f,
+        float scale = INNER_PANEL_SCALE,
         bool drawBottom = true)
     {
         // Must match the edge rounding in DrawFrameInnerPanel. At scale 2, a 100x60 frame gives an
