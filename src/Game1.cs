@@ -917,7 +917,7 @@ public class Game1 : Game
              _gameState == GameState.StageComplete || _gameState == GameState.PostStageWait ||
              _gameState == GameState.Victory))
         {
-            AddScore(POINTS_PER_REMAINING_LIFE);
+            AddScore(1000);
         }
 
         switch (_gameState)
